@@ -71,9 +71,9 @@ public static class Program
         var payload = ReadPayload(exeStream);
         using var payloadStream = new MemoryStream(payload);
         using var archive = new ZipArchive(payloadStream, ZipArchiveMode.Read);
-        // With overwriteFiles false, any file already present from an earlier partial extraction
-        // makes extraction throw, which ends in the error dialog.
-        archive.ExtractToDirectory(installDir, overwriteFiles: false);
+        // Files already present from an earlier partial extraction are overwritten, so a cut-off
+        // install completes on the next start.
+        archive.ExtractToDirectory(installDir, overwriteFiles: true);
     }
 
     private static byte[] ReadPayload(FileStream self)

@@ -64,6 +64,18 @@ public class InstallPayloadTests : IDisposable
     }
 
     [Fact]
+    public void OverwritesFilesLeftByACutOffInstall()
+    {
+        var installDir = Path.Combine(_dir, "app");
+        Directory.CreateDirectory(Path.Combine(installDir, "data"));
+        File.WriteAllText(Path.Combine(installDir, "data", "a.txt"), "stale");
+
+        Install(Installer(Zip(("data/a.txt", "a"), ("PhoneDock.exe", "app"))), installDir);
+
+        Assert.Equal("a", File.ReadAllText(Path.Combine(installDir, "data", "a.txt")));
+    }
+
+    [Fact]
     public void RefusesADamagedInstaller()
     {
         var installDir = Path.Combine(_dir, "app");
