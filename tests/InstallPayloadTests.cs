@@ -13,18 +13,10 @@ public class InstallPayloadTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static void Install(string exePath, string installDir)
-    {
-        var method = typeof(Program).GetMethod("InstallPayload", BindingFlags.NonPublic | BindingFlags.Static)!;
-        try
-        {
-            method.Invoke(null, new object[] { exePath, installDir });
-        }
-        catch (TargetInvocationException ex)
-        {
-            throw ex.InnerException!;
-        }
-    }
+    // Main names WPF's MessageBox and reads its own process path, so the tests enter at InstallPayload.
+    private static void Install(string exePath, string installDir) =>
+        typeof(Program).GetMethod("InstallPayload", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { exePath, installDir }, null);
 
     private static byte[] Zip(params (string Name, string Text)[] entries)
     {
