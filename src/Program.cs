@@ -31,8 +31,8 @@ public static class Program
                 "app-1.2.5-r10");
             var appExe = Path.Combine(installDir, "PhoneDock.exe");
 
-            // Install only runs when the app is missing, so a folder left with partial files from
-            // a failed run is reused rather than cleaned.
+            // Install only runs when the app is missing; a failed run leaves no PhoneDock.exe in
+            // the folder, so the next start installs again.
             if (!File.Exists(appExe))
             {
                 InstallPayload(selfPath, installDir);
@@ -66,14 +66,21 @@ public static class Program
 
     private static void InstallPayload(string exePath, string installDir)
     {
-        Directory.CreateDirectory(installDir);
+        // Extraction goes to a staging folder that replaces the install folder only once complete;
+        // files left there by a cut-off install are overwritten, so the next start completes it.
+        var stagingDir = installDir + ".partial";
+        Directory.CreateDirectory(stagingDir);
         using var exeStream = File.OpenRead(exePath);
         var payload = ReadPayload(exeStream);
         using var payloadStream = new MemoryStream(payload);
         using var archive = new ZipArchive(payloadStream, ZipArchiveMode.Read);
-        // Files already present from an earlier partial extraction are overwritten, so a cut-off
-        // install completes on the next start.
-        archive.ExtractToDirectory(installDir, overwriteFiles: true);
+        archive.ExtractToDirectory(stagingDir, overwriteFiles: true);
+        if (Directory.Exists(installDir))
+        {
+            Directory.Delete(installDir, recursive: true);
+        }
+
+        Directory.Move(stagingDir, installDir);
     }
 
     private static byte[] ReadPayload(FileStream self)

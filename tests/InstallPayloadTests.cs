@@ -65,6 +65,12 @@ public class InstallPayloadTests : IDisposable
         Install(Installer(Zip(("data/a.txt", "a"), ("PhoneDock.exe", "app"))), installDir);
 
         Assert.Equal("a", File.ReadAllText(Path.Combine(installDir, "data", "a.txt")));
+
+        // An extraction that stops part-way (here on a file and a folder of one name) leaves no
+        // PhoneDock.exe, so the next start installs again rather than starting a partial app.
+        var otherDir = Path.Combine(_dir, "other");
+        Assert.ThrowsAny<IOException>(() => Install(Installer(Zip(("PhoneDock.exe", "app"), ("data", "x"), ("data/a.txt", "a"))), otherDir));
+        Assert.False(File.Exists(Path.Combine(otherDir, "PhoneDock.exe")));
     }
 
     [Fact]
