@@ -28,7 +28,7 @@ public static class Program
             var installDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "PhoneDock",
-                "app-1.2.5-r10");
+                $"app-{Version}-r{InstallRevision}");
             var appExe = Path.Combine(installDir, "PhoneDock.exe");
 
             // Install only runs when the app is missing; a failed run leaves no PhoneDock.exe in
