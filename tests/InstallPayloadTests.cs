@@ -59,8 +59,8 @@ public class InstallPayloadTests : IDisposable
     public void OverwritesFilesLeftByACutOffInstall()
     {
         var installDir = Path.Combine(_dir, "app");
-        Directory.CreateDirectory(Path.Combine(installDir, "data"));
-        File.WriteAllText(Path.Combine(installDir, "data", "a.txt"), "stale");
+        Directory.CreateDirectory(Path.Combine(installDir + ".partial", "data"));
+        File.WriteAllText(Path.Combine(installDir + ".partial", "data", "a.txt"), "stale");
 
         Install(Installer(Zip(("data/a.txt", "a"), ("PhoneDock.exe", "app"))), installDir);
 
